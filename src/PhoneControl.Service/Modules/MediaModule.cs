@@ -136,7 +136,7 @@ public sealed class MediaModule : IDisposable
                     _log.Info($"setPosition: id={id} pos={ms}ms posEnabled={controls.IsPlaybackPositionEnabled}");
                     if (!controls.IsPlaybackPositionEnabled)
                         throw new ProtocolException(-32002, "seek not supported");
-                    var ok = session.TryChangePlaybackPositionAsync(ms).AsTask().GetAwaiter().GetResult();
+                    var ok = session.TryChangePlaybackPositionAsync(ms * TimeSpan.TicksPerMillisecond).AsTask().GetAwaiter().GetResult();
                     _log.Info($"setPosition result: id={id} pos={ms}ms ok={ok}");
                     if (!ok) throw new ProtocolException(-32002, "seek rejected by app");
                     if (entry != null)
@@ -329,7 +329,7 @@ public sealed class MediaModule : IDisposable
                     Artist    = props.Artist,
                     Album     = props.AlbumTitle,
                     ArtUri    = props.Thumbnail != null
-                                   ? $"http://{ip}:{8765}/art/{entry.Id}?t={ArtToken}&v={TrackHash(entry.TrackKey)}"
+                                   ? $"http://{ip}:{8765}/art/{Uri.EscapeDataString(entry.Id)}?t={ArtToken}&v={TrackHash(entry.TrackKey)}"
                                    : null,
                     PositionMs = positionMs,
                     DurationMs = durMsRaw,
