@@ -229,7 +229,7 @@ public sealed class MediaModule : IDisposable
                 if (entry == null && !string.IsNullOrEmpty(umi))
                 {
                     var sameUmi = _sessions.Where(s => s.Id == umi || s.Id.StartsWith(umi + "#", StringComparison.Ordinal)).ToList();
-                    if (sameUmi.Count == 1) entry = sameUmi[0];
+                    if (sameUmi.Count == 1 && !present.Contains(sameUmi[0].Session)) entry = sameUmi[0];
                 }
                 if (entry != null && entry.Stale)
                 {
