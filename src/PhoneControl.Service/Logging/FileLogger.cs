@@ -9,7 +9,8 @@ public sealed class FileLogger
     public FileLogger()
     {
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PhoneControl");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "PhoneControl");
         Directory.CreateDirectory(dir);
         _path = Path.Combine(dir, "service.log");
     }
