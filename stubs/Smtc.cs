@@ -1,8 +1,9 @@
 // Stand-in for the Windows media session manager (SMTC: Windows.Media.Control and the WinRT types it
 // hands out), off Windows: the media sessions of the stand-in file (StandIn.cs), only the members that
-// MediaModule calls. A session stays the same object while it stays in the file; play, pause and stop
-// set its status, next and previous move through its tracks, its position runs on while playing, a
-// seek takes ticks (100 ns), and a thumbnail is a file beside the stand-in file.
+// MediaModule calls. A session stays the same object while it stays in the file (the n-th of its
+// "key", by default its app); play, pause and stop set its status, next and previous move through its
+// tracks, its position runs on while playing, a seek takes ticks (100 ns), and a thumbnail is a file
+// beside the stand-in file.
 using Microsoft.AspNetCore.StaticFiles;
 using PhoneControl.Service.Stubs;
 using Windows.Foundation;
@@ -88,7 +89,7 @@ namespace Windows.Media.Control
         private long _baseMs;
         private DateTime _sinceUtc;
 
-        internal string App => _state.App;
+        internal string Key => _state.Key ?? _state.App;
 
         /// <summary>Takes the file's values for this session, as read again.</summary>
         internal void Load(MediaSessionState state)
@@ -184,6 +185,7 @@ namespace PhoneControl.Service.Stubs
     internal sealed class MediaSessionState
     {
         public string App { get; set; } = "";
+        public string? Key { get; set; }
         public string Status { get; set; } = "stopped";
         public long PositionMs { get; set; }
         public bool CanSeek { get; set; } = true;
@@ -217,11 +219,11 @@ namespace PhoneControl.Service.Stubs
                 if (version == _seen)
                     return _sessions;
                 _seen = version;
-                // The n-th session of an app in the file stays the n-th session object of that app.
-                var old = _sessions.GroupBy(s => s.App).ToDictionary(g => g.Key, g => new Queue<GlobalSystemMediaTransportControlsSession>(g));
+                // The n-th session of a key in the file stays the n-th session object of that key.
+                var old = _sessions.GroupBy(s => s.Key).ToDictionary(g => g.Key, g => new Queue<GlobalSystemMediaTransportControlsSession>(g));
                 _sessions = file.MediaSessions.Select(state =>
                 {
-                    var session = old.TryGetValue(state.App, out var q) && q.Count > 0 ? q.Dequeue() : new();
+                    var session = old.TryGetValue(state.Key ?? state.App, out var q) && q.Count > 0 ? q.Dequeue() : new();
                     session.Load(state);
                     return session;
                 }).ToList();

@@ -202,5 +202,11 @@ public class AudioTests
         Assert.Empty((await phone.CallAsync("audio.listPresets")).Items("presets"));
         Assert.Equal(-32602, await phone.ErrorAsync("audio.applyPreset", new { name = "night" }));
         Assert.Equal(-32602, await phone.ErrorAsync("audio.deletePreset", new { name = "night" }));
+
+        // A preset of an earlier run routes an app before any routing call of this one.
+        File.WriteAllText(Path.Combine(pc.Dir, "PhoneControl", "presets.json"),
+            $$"""{ "day": { "Name": "day", "MasterValue": 0.5, "AppRouting": { "{{Pid}}": "hdmi" } } }""");
+        await phone.CallAsync("audio.applyPreset", new { name = "day" });
+        Assert.Equal("hdmi", (await phone.CallAsync("audio.getAppDevice", new { pid = Pc.Pid })).Str("routedDeviceId"));
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -13,7 +14,8 @@ public sealed class Pc : IAsyncDisposable
 {
     public static readonly int Pid = Environment.ProcessId;
     public const string HdmiLine = """    { "id": "hdmi", "name": "HDMI", "flow": "render", "volume": 0.8 },""" + "\n";
-    public const string LiveLine = """    { "app": "Radio.exe", "status": "playing", "canSeek": false, "tracks": [ { "title": "Live", "thumbnail": "art.png" } ] }""";
+    public const string NewsLine = """    { "app": "Radio.exe", "status": "paused", "ignoresSeek": true, "tracks": [ { "title": "News", "durationMs": 600000 } ] },""" + "\n";
+    public const string LiveLine = """    { "app": "Radio.exe", "key": "live", "status": "playing", "canSeek": false, "tracks": [ { "title": "Live", "thumbnail": "art.png" } ] }""";
     public static readonly string StandIn = $$"""
 { "audioEndpoints": [
     { "id": "spk", "name": "Speakers", "flow": "render", "volume": 0.5, "default": true },
@@ -22,8 +24,7 @@ public sealed class Pc : IAsyncDisposable
   "mediaSessions": [
     { "app": "Player.exe", "status": "playing", "tracks": [
       { "title": "One", "artist": "A", "durationMs": 200000, "thumbnail": "art.png" }, { "title": "Two", "durationMs": 180000 } ] },
-    { "app": "Radio.exe", "status": "paused", "ignoresSeek": true, "tracks": [ { "title": "News", "durationMs": 600000 } ] },
-{{LiveLine}} ] }
+{{NewsLine}}{{LiveLine}} ] }
 """;
     public static readonly byte[] Art = [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3];
 
@@ -54,6 +55,24 @@ public sealed class Pc : IAsyncDisposable
         File.WriteAllText(path, json);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(++_writes));
     }
+
+    /// <summary>What the C stand-ins print (to file descriptor 1) while action runs.</summary>
+    public static async Task<string> StandInOutputAsync(Func<Task> action)
+    {
+        var path = Path.GetTempFileName();
+        using (var file = File.OpenHandle(path, FileMode.Open, FileAccess.Write))
+        {
+            var stdout = dup(1);
+            dup2((int)file.DangerousGetHandle(), 1);
+            try { await action(); }
+            finally { dup2(stdout, 1); close(stdout); }
+        }
+        return File.ReadAllText(path);
+    }
+
+    [DllImport("libc")] private static extern int dup(int fd);
+    [DllImport("libc")] private static extern int dup2(int fd, int target);
+    [DllImport("libc")] private static extern int close(int fd);
 
     public async ValueTask DisposeAsync()
     {

@@ -23,6 +23,11 @@ public class MediaTests
         await Task.Delay(1200);
         Assert.InRange((await Players(phone))["Player.exe"].Num("positionMs") - before, 1000, 2500);
         await phone.EventAsync("media.playersChanged", p => p.Items("players").Length == 3);
+
+        // A second session of an app, listed before the first, gets an id of its own.
+        pc.Write(Pc.StandIn.Replace("mediaSessions\": [", """mediaSessions": [ { "app": "Player.exe", "key": "new", "tracks": [ { "title": "New" } ] },"""));
+        players = await Players(phone);
+        Assert.Equal(("One", "New"), (players["Player.exe"].Str("title"), players["Player.exe#2"].Str("title")));
     }
 
     [Fact]
@@ -32,11 +37,16 @@ public class MediaTests
         await using var phone = await Phone.ConnectAsync();
         await Players(phone);
 
-        pc.Write(Pc.StandIn.Replace(",\n" + Pc.LiveLine, ""));
+        pc.Write(Pc.StandIn.Replace(Pc.NewsLine, ""));
         var stale = (await phone.EventAsync("media.playersChanged", p => p.Items("players").Any(x => x.Flag("stale"))))
             .Items("players").Single(x => x.Flag("stale"));
-        Assert.Equal(("Radio.exe#2", "stopped"), (stale.Str("id"), stale.Str("state")));
+        Assert.Equal(("Radio.exe", "stopped"), (stale.Str("id"), stale.Str("state")));
         await phone.EventAsync("media.playersChanged", p => p.Items("players").Length == 2, seconds: 40);
+
+        // A new session of that app takes no id that is still in use.
+        pc.Write(Pc.StandIn);
+        var players = await Players(phone);
+        Assert.Equal(("News", "Live"), (players["Radio.exe#3"].Str("title"), players["Radio.exe#2"].Str("title")));
     }
 
     [Fact]

@@ -61,9 +61,18 @@ public class SystemTests
         await using var pc = await Pc.StartAsync();
         await using var phone = await Phone.ConnectAsync();
 
-        await phone.CallAsync("system.restart", new { delaySec = 1 });
-        await phone.EventAsync("system.powerScheduled", p => p.Flag("fired"));
-        Assert.False((await phone.CallAsync("system.getPowerAction")).Flag("active"));
+        var output = await Pc.StandInOutputAsync(async () =>
+        {
+            await phone.CallAsync("system.setSleepTimer", new { action = "shutdown", delaySec = 10 });
+            await phone.CallAsync("system.restart", new { delaySec = 1 });
+            await phone.EventAsync("system.powerScheduled", p => p.Flag("fired"));
+            Assert.False((await phone.CallAsync("system.getPowerAction")).Flag("active"));
+            await phone.CallAsync("system.shutdown");
+            await phone.EventAsync("system.sleepTimer", p => p.Flag("fired"), seconds: 15);
+        });
+        // Forced (EWX_FORCE), with no reason code.
+        Assert.Equal(["ExitWindowsEx(uFlags=0x6, dwReserved=0x0)", "ExitWindowsEx(uFlags=0x5, dwReserved=0x0)", "ExitWindowsEx(uFlags=0x5, dwReserved=0x0)"],
+            output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l["stand-in user32: ".Length..]));
         Assert.Equal(-32602, await phone.ErrorAsync("system.shutdown", new { delaySec = 301 }));
     }
 

@@ -429,6 +429,7 @@ public sealed class AudioModule : IDisposable
                             try { SetMixer(pid, s => { if (s.SimpleAudioVolume != null) s.SimpleAudioVolume.Volume = vol; }); }
                             catch { /* process may no longer be running */ }
                         }
+                        if (preset.AppRouting.Count > 0) EnsurePolicyConfig();
                         foreach (var (pid, devId) in preset.AppRouting)
                         {
                             try

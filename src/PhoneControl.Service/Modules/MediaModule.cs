@@ -218,7 +218,7 @@ public sealed class MediaModule : IDisposable
 
         var ip = GetLanIp();
         var players = new List<PlayerItemDto>();
-        var present = new HashSet<GlobalSystemMediaTransportControlsSession>();
+        var present = new HashSet<GlobalSystemMediaTransportControlsSession>(_manager.GetSessions());
         foreach (var session in _manager.GetSessions())
         {
             try
@@ -246,7 +246,9 @@ public sealed class MediaModule : IDisposable
                     if (!string.IsNullOrEmpty(umi))
                     {
                         var existing = _sessions.Count(s => s.Id == umi || s.Id.StartsWith(umi + "#", StringComparison.Ordinal));
-                        id = existing == 0 ? umi : umi + "#" + (existing + 1);
+                        var n = existing + 1;
+                        while (_sessions.Any(s => s.Id == umi + "#" + n)) n++;
+                        id = existing == 0 ? umi : umi + "#" + n;
                     }
                     else id = "smtc-" + (++_fallbackCounter);
                     entry = new SessionEntry { Id = id, Session = session };

@@ -210,7 +210,7 @@ public sealed class SystemModule : IDisposable
                     await _stopMedia();
                     break;
                 case "shutdown":
-                    ExitWindowsEx(EWX_SHUTDOWN, EWX_FORCE);
+                    if (!ExitWindowsEx(EWX_SHUTDOWN | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
                     break;
                 case "sleep":
                     SetSuspendState(false, false, false);
@@ -307,7 +307,7 @@ public sealed class SystemModule : IDisposable
         if (delay == 0)
         {
             _log.Info($"system.{name} requested (immediate)");
-            System.Threading.Tasks.Task.Run(() => ExitWindowsEx(flags, EWX_FORCE));
+            if (!ExitWindowsEx(flags | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
             return new { success = true };
         }
 
@@ -386,7 +386,7 @@ public sealed class SystemModule : IDisposable
     {
         try
         {
-            ExitWindowsEx(flags, EWX_FORCE);
+            if (!ExitWindowsEx(flags | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
         }
         catch (Exception ex)
         {
@@ -615,7 +615,7 @@ public sealed class SystemModule : IDisposable
 
     private const uint EWX_SHUTDOWN = 0x00000001;
     private const uint EWX_REBOOT = 0x00000002;
-    private const uint EWX_FORCE = 0x00000020;
+    private const uint EWX_FORCE = 0x00000004;
 
     /// <summary>
     /// Find My PC: plays 3 beeps.
@@ -769,8 +769,9 @@ public sealed class SystemModule : IDisposable
         try
         {
             using var proc = System.Diagnostics.Process.GetProcessById(pid);
+            var name = proc.ProcessName;
             proc.Kill(entireProcessTree: true);
-            _log.Info($"Killed process {proc.ProcessName} (PID {pid})");
+            _log.Info($"Killed process {name} (PID {pid})");
             return new { success = true };
         }
         catch (ArgumentException)
