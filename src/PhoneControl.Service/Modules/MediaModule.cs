@@ -218,12 +218,12 @@ public sealed class MediaModule : IDisposable
 
         var ip = GetLanIp();
         var players = new List<PlayerItemDto>();
-        var present = new HashSet<GlobalSystemMediaTransportControlsSession>(_manager.GetSessions());
-        foreach (var session in _manager.GetSessions())
+        var sessions = _manager.GetSessions();
+        var present = new HashSet<GlobalSystemMediaTransportControlsSession>(sessions);
+        foreach (var session in sessions)
         {
             try
             {
-                present.Add(session);
                 var umi = session.SourceAppUserModelId ?? "";
                 var entry = _sessions.FirstOrDefault(s => ReferenceEquals(s.Session, session));
                 if (entry == null && !string.IsNullOrEmpty(umi))
