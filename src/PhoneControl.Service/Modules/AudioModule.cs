@@ -172,9 +172,9 @@ public sealed class AudioModule : IDisposable
             case "audio.adjustMasterVolume":
                 {
                     if (!MessageRouter.TryGetParam<float>(p, "delta", out var delta))
-                        throw new ProtocolException(-32602, "Missing or invalid parameter 'delta'");
+                        throw new ProtocolException(MessageRouter.InvalidParams, "Missing or invalid parameter 'delta'");
                     if (delta < -1.0f || delta > 1.0f)
-                        throw new ProtocolException(-32602, "delta must be between -1.0 and 1.0");
+                        throw new ProtocolException(MessageRouter.InvalidParams, "delta must be between -1.0 and 1.0");
                     return _comWorker.Run(() =>
                     {
                         _masterValue = Math.Clamp(_masterValue + delta, 0, 1);
@@ -292,14 +292,14 @@ public sealed class AudioModule : IDisposable
                     if (MessageRouter.TryGetParam<string>(p, "flow", out var f) && f != null)
                         flow = f;
                     if (pid <= 0 || pid == 4)
-                        throw new ProtocolException(-32602, "Invalid PID");
+                        throw new ProtocolException(MessageRouter.InvalidParams, "Invalid PID");
                     return _comWorker.Run(() =>
                     {
                         if (!DeviceExists(deviceId))
                             throw new ProtocolException(-32001, "Device not found");
                         EnsurePolicyConfig();
                         if (!_policyConfig!.SetAppDevice(pid, flow, deviceId, out var psError))
-                            throw new ProtocolException(-32603, $"Per-app routing failed: {psError}");
+                            throw new ProtocolException(MessageRouter.InternalError, $"Per-app routing failed: {psError}");
                         _log.Info($"Per-app device set: PID {pid} → {deviceId} ({flow})");
                         return (object?)new { success = true };
                     });
@@ -312,12 +312,12 @@ public sealed class AudioModule : IDisposable
                     if (MessageRouter.TryGetParam<string>(p, "flow", out var f) && f != null)
                         flow = f;
                     if (pid <= 0 || pid == 4)
-                        throw new ProtocolException(-32602, "Invalid PID");
+                        throw new ProtocolException(MessageRouter.InvalidParams, "Invalid PID");
                     return _comWorker.Run(() =>
                     {
                         EnsurePolicyConfig();
                         if (!_policyConfig!.SetAppDevice(pid, flow, null, out var caError))
-                            throw new ProtocolException(-32603, $"Clear routing failed: {caError}");
+                            throw new ProtocolException(MessageRouter.InternalError, $"Clear routing failed: {caError}");
                         _log.Info($"Per-app device cleared: PID {pid} ({flow})");
                         return (object?)new { success = true };
                     });
@@ -330,13 +330,13 @@ public sealed class AudioModule : IDisposable
                     if (MessageRouter.TryGetParam<string>(p, "flow", out var f) && f != null)
                         flow = f;
                     if (pid <= 0 || pid == 4)
-                        throw new ProtocolException(-32602, "Invalid PID");
+                        throw new ProtocolException(MessageRouter.InvalidParams, "Invalid PID");
                     return _comWorker.Run(() =>
                     {
                         EnsurePolicyConfig();
                         var routedId = _policyConfig!.GetAppDevice(pid, flow, out var gaError);
                         if (routedId == null && !string.IsNullOrEmpty(gaError))
-                            throw new ProtocolException(-32603, gaError);
+                            throw new ProtocolException(MessageRouter.InternalError, gaError);
                         return (object?)new { routedDeviceId = routedId };
                     });
                 }
@@ -419,7 +419,7 @@ public sealed class AudioModule : IDisposable
                     {
                         var presets = LoadPresets();
                         if (!presets.TryGetValue(name, out var preset))
-                            throw new ProtocolException(-32602, $"Preset not found: {name}");
+                            throw new ProtocolException(MessageRouter.InvalidParams, $"Preset not found: {name}");
                         _masterValue = preset.MasterValue;
                         _masterMuted = preset.MasterMuted;
                         SaveMasterVolume();
@@ -452,14 +452,14 @@ public sealed class AudioModule : IDisposable
                     var name = GetStringParam(p, "name");
                     var presets = LoadPresets();
                     if (!presets.Remove(name))
-                        throw new ProtocolException(-32602, $"Preset not found: {name}");
+                        throw new ProtocolException(MessageRouter.InvalidParams, $"Preset not found: {name}");
                     SavePresets(presets);
                     _log.Info($"Preset deleted: {name}");
                     return Task.FromResult<object?>(new { success = true });
                 }
 
             default:
-                throw new ProtocolException(-32601, $"Unknown method: {method}");
+                throw new ProtocolException(MessageRouter.UnknownMethod, $"Unknown method: {method}");
         }
     }
 
@@ -468,29 +468,29 @@ public sealed class AudioModule : IDisposable
     private static float GetFloatParam(JsonElement? p, string name)
     {
         if (!MessageRouter.TryGetParam<float>(p, name, out var v))
-            throw new ProtocolException(-32602, $"Missing or invalid parameter '{name}'");
+            throw new ProtocolException(MessageRouter.InvalidParams, $"Missing or invalid parameter '{name}'");
         if (v < 0.0f || v > 1.0f)
-            throw new ProtocolException(-32602, $"'{name}' must be between 0.0 and 1.0");
+            throw new ProtocolException(MessageRouter.InvalidParams, $"'{name}' must be between 0.0 and 1.0");
         return v;
     }
 
     private static bool GetBoolParam(JsonElement? p, string name)
     {
         if (!MessageRouter.TryGetParam<bool>(p, name, out var v))
-            throw new ProtocolException(-32602, $"Missing or invalid parameter '{name}'");
+            throw new ProtocolException(MessageRouter.InvalidParams, $"Missing or invalid parameter '{name}'");
         return v;
     }
 
     private static string GetStringParam(JsonElement? p, string name)
     {
         return MessageRouter.GetParam<string>(p, name)
-            ?? throw new ProtocolException(-32602, $"Missing or invalid parameter '{name}'");
+            ?? throw new ProtocolException(MessageRouter.InvalidParams, $"Missing or invalid parameter '{name}'");
     }
 
     private static int GetIntParam(JsonElement? p, string name)
     {
         if (!MessageRouter.TryGetParam<int>(p, name, out var v))
-            throw new ProtocolException(-32602, $"Missing or invalid parameter '{name}'");
+            throw new ProtocolException(MessageRouter.InvalidParams, $"Missing or invalid parameter '{name}'");
         return v;
     }
 
@@ -866,7 +866,7 @@ public sealed class AudioModule : IDisposable
         catch (ProtocolException) { throw; }
         catch (Exception ex)
         {
-            throw new ProtocolException(-32603, $"Mixer error: {ex.Message}");
+            throw new ProtocolException(MessageRouter.InternalError, $"Mixer error: {ex.Message}");
         }
         throw new ProtocolException(-32001, "Mixer (process) not found");
     }
@@ -948,7 +948,7 @@ public sealed class AudioModule : IDisposable
             {
                 _log.Warn($"AudioPolicyConfig init failed: {err} – falling back to ms-settings");
                 _policyConfig = null;
-                throw new ProtocolException(-32603, $"Per-app routing not available: {err}");
+                throw new ProtocolException(MessageRouter.InternalError, $"Per-app routing not available: {err}");
             }
             _log.Info("AudioPolicyConfig initialized (per-app routing enabled)");
         }
@@ -1029,14 +1029,14 @@ public sealed class AudioModule : IDisposable
             {
                 var hr = policyConfig.SetDefaultEndpoint(id, role);
                 if (hr != 0)
-                    throw new ProtocolException(-32603,
+                    throw new ProtocolException(MessageRouter.InternalError,
                         $"SetDefaultEndpoint({role}) failed (HRESULT 0x{hr:X8})");
             }
         }
         catch (ProtocolException) { throw; }
         catch (Exception ex)
         {
-            throw new ProtocolException(-32603, $"SetDefaultDevice error: {ex.Message}");
+            throw new ProtocolException(MessageRouter.InternalError, $"SetDefaultDevice error: {ex.Message}");
         }
         finally
         {

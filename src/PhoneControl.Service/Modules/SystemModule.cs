@@ -92,7 +92,7 @@ public sealed class SystemModule : IDisposable
             "system.getDND" => Task.FromResult<object?>(GetDNDState()),
             "system.getProcesses"  => Task.FromResult<object?>(GetProcesses(p)),
             "system.killProcess"   => Task.FromResult<object?>(KillProcess(p)),
-            _ => throw new ProtocolException(-32601, "Unknown method: " + method)
+            _ => throw new ProtocolException(MessageRouter.UnknownMethod, "Unknown method: " + method)
         };
 
     private Task<object?> LockScreenAsync()
@@ -120,12 +120,12 @@ public sealed class SystemModule : IDisposable
     {
         // action is required and must be one of the supported actions.
         var action = (MessageRouter.GetParam<string>(p, "action")
-            ?? throw new ProtocolException(-32602, "Missing parameter 'action'"));
+            ?? throw new ProtocolException(MessageRouter.InvalidParams, "Missing parameter 'action'"));
         if (action is not ("mediaStop" or "shutdown" or "sleep"))
-            throw new ProtocolException(-32602, "action must be 'mediaStop', 'shutdown' or 'sleep'");
+            throw new ProtocolException(MessageRouter.InvalidParams, "action must be 'mediaStop', 'shutdown' or 'sleep'");
         if (!MessageRouter.TryGetParam<int>(p, "delaySec", out var delaySec) ||
             delaySec < SLEEP_TIMER_MIN_SEC || delaySec > SLEEP_TIMER_MAX_SEC)
-            throw new ProtocolException(-32602,
+            throw new ProtocolException(MessageRouter.InvalidParams,
                 $"delaySec must be between {SLEEP_TIMER_MIN_SEC} and {SLEEP_TIMER_MAX_SEC}");
 
         CancellationTokenSource cts;
@@ -302,7 +302,7 @@ public sealed class SystemModule : IDisposable
     {
         var delay = MessageRouter.TryGetParam<int>(p, "delaySec", out var d) ? d : 0;
         if (delay is < 0 or > 300)
-            throw new ProtocolException(-32602, "delaySec must be between 0 and 300");
+            throw new ProtocolException(MessageRouter.InvalidParams, "delaySec must be between 0 and 300");
 
         if (delay == 0)
         {
@@ -477,9 +477,9 @@ public sealed class SystemModule : IDisposable
     private object SubscribeStatus(JsonElement? p, Connection connection)
     {
         if (!MessageRouter.TryGetParam<int>(p, "intervalSec", out var intervalSec))
-            throw new ProtocolException(-32602, "Missing or invalid parameter 'intervalSec'");
+            throw new ProtocolException(MessageRouter.InvalidParams, "Missing or invalid parameter 'intervalSec'");
         if (intervalSec is < 1 or > 60)
-            throw new ProtocolException(-32602, "intervalSec must be between 1 and 60");
+            throw new ProtocolException(MessageRouter.InvalidParams, "intervalSec must be between 1 and 60");
 
         lock (_subLock)
         {
@@ -640,13 +640,13 @@ public sealed class SystemModule : IDisposable
     private async Task<object?> SetDND(JsonElement? p)
     {
         if (!MessageRouter.TryGetParam<bool>(p, "enabled", out var enabled))
-            throw new ProtocolException(-32602, "Missing or invalid parameter 'enabled'");
+            throw new ProtocolException(MessageRouter.InvalidParams, "Missing or invalid parameter 'enabled'");
 
         var sleepTimerSec = 0;
         if (MessageRouter.TryGetParam<int>(p, "sleepTimerSec", out var t))
         {
             if (t < SLEEP_TIMER_MIN_SEC || t > SLEEP_TIMER_MAX_SEC)
-                throw new ProtocolException(-32602,
+                throw new ProtocolException(MessageRouter.InvalidParams,
                     $"sleepTimerSec must be between {SLEEP_TIMER_MIN_SEC} and {SLEEP_TIMER_MAX_SEC}");
             sleepTimerSec = t;
         }
@@ -764,7 +764,7 @@ public sealed class SystemModule : IDisposable
     private object KillProcess(JsonElement? p)
     {
         if (!MessageRouter.TryGetParam<int>(p, "pid", out var pid))
-            throw new ProtocolException(-32602, "Missing parameter 'pid'");
+            throw new ProtocolException(MessageRouter.InvalidParams, "Missing parameter 'pid'");
 
         try
         {
@@ -776,11 +776,11 @@ public sealed class SystemModule : IDisposable
         }
         catch (ArgumentException)
         {
-            throw new ProtocolException(-32603, $"Process {pid} not found");
+            throw new ProtocolException(MessageRouter.InternalError, $"Process {pid} not found");
         }
         catch (Exception ex)
         {
-            throw new ProtocolException(-32603, "Kill failed: " + ex.Message);
+            throw new ProtocolException(MessageRouter.InternalError, "Kill failed: " + ex.Message);
         }
     }
 }
