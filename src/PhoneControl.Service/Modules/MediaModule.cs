@@ -38,7 +38,7 @@ public sealed class MediaModule : IDisposable
     private readonly List<SessionEntry> _sessions = new();
     private int _fallbackCounter;
     private string _lastHash = "";
-    private string _lastSigJson = "";
+    private string _lastSig = "";
     private string? _cachedIp;
     private readonly System.Threading.Timer _pollTimer;
     private int _pollRunning;
@@ -95,20 +95,19 @@ public sealed class MediaModule : IDisposable
                     {
                         // het SMTC-object haalde de wijziging (nog) niet op —
                         // gerichte extra refresh ná korte lead-time, exact één keer
-                        var capId = id; var capCmd = cmd;
                         Task.Delay(400).ContinueWith(_ =>
                         {
                             try
                             {
                                 _com.Run(() =>
                                 {
-                                    var st = Refresh().FirstOrDefault(x => x.Id == capId)?.State ?? "?";
-                                    _log.Info($"transportRecheck: id={capId} cmd={capCmd} state={st} expected={ExpectedState(capCmd)}");
+                                    var st = Refresh().FirstOrDefault(x => x.Id == id)?.State ?? "?";
+                                    _log.Info($"transportRecheck: id={id} cmd={cmd} state={st} expected={ExpectedState(cmd)}");
                                 });
                             }
                             catch (Exception ex)
                             {
-                                _log.Warn($"transportRecheck failed: id={capId} {ex.Message}");
+                                _log.Warn($"transportRecheck failed: id={id} {ex.Message}");
                             }
                         });
                     }
@@ -147,9 +146,8 @@ public sealed class MediaModule : IDisposable
                             ? Stopwatch.StartNew() : null;
                         _log.Info($"setPosition estimator sync: id={id} pos={ms}ms");
                     }
-                    var capId = id; var capReq = ms;
                     _ = new System.Threading.Timer(
-                        _ => _com.Run(() => SeekReadback(capId, capReq)),
+                        _ => _com.Run(() => SeekReadback(id, ms)),
                         null, TimeSpan.FromSeconds(3), System.Threading.Timeout.InfiniteTimeSpan);
                     return (object?)new { ok = true };
                 });
@@ -331,7 +329,7 @@ public sealed class MediaModule : IDisposable
                     Artist    = props.Artist,
                     Album     = props.AlbumTitle,
                     ArtUri    = props.Thumbnail != null
-                                   ? $"http://{ip}:{8765}/art/{Uri.EscapeDataString(entry.Id)}?t={ArtToken}&v={TrackHash(entry.TrackKey)}"
+                                   ? $"http://{ip}:8765/art/{Uri.EscapeDataString(entry.Id)}?t={ArtToken}&v={TrackHash(entry.TrackKey)}"
                                    : null,
                     PositionMs = positionMs,
                     DurationMs = durMsRaw,
@@ -397,8 +395,8 @@ public sealed class MediaModule : IDisposable
         {
             _lastHash = hash;
             var sig = string.Join(";;", players.Select(p => $"{p.Id}|{p.State}|{p.Title}|{p.Artist}|{p.PositionSource}"));
-            var sigChanged = sig != _lastSigJson;
-            _lastSigJson = sig;
+            var sigChanged = sig != _lastSig;
+            _lastSig = sig;
             Push("media.playersChanged", new { players });
             if (sigChanged)
                 _log.Info($"playersChanged push: n={players.Count} (state/track/source change)");
