@@ -549,7 +549,7 @@ public sealed class SystemModule : IDisposable
 
             if (totalDelta <= 0) return;
             var busyDelta = Math.Max(0, totalDelta - idleDelta);
-            _lastCpuPercent = (float)Math.Round((double)(100f * busyDelta / totalDelta), 1);
+            _lastCpuPercent = (float)Math.Round(100f * busyDelta / totalDelta, 1);
         }
         catch
         {
@@ -694,7 +694,7 @@ public sealed class SystemModule : IDisposable
     /// CPU% is approximated from the TotalProcessorTime delta between two snapshots;
     /// for simplicity we use a single snapshot interval tracked between calls.
     /// </summary>
-    private static readonly Dictionary<int, (TimeSpan CpuTime, long WsBytes, DateTime At)> _cpuSnapshot = new();
+    private static readonly Dictionary<int, (TimeSpan CpuTime, long RamMb, DateTime At)> _cpuSnapshot = new();
     private static readonly object _cpuLock = new();
 
     private object GetProcesses(JsonElement? p)
@@ -707,7 +707,7 @@ public sealed class SystemModule : IDisposable
         lock (_cpuLock)
         {
             // Update snapshot and compute deltas.
-            var current = new Dictionary<int, (TimeSpan CpuTime, long WsBytes, DateTime At)>();
+            var current = new Dictionary<int, (TimeSpan CpuTime, long RamMb, DateTime At)>();
             foreach (var proc in procs)
             {
                 try
