@@ -161,7 +161,7 @@ public sealed class AudioModule : IDisposable
                     {
                         _masterValue = value;
                         if (_masterMuted)
-                            _log.Info("setMasterVolume: clearing active mute (Fix B1)");
+                            _log.Info("setMasterVolume: clearing active mute");
                         _masterMuted = false;
                         SaveMasterVolume();
                         ApplyMasterToAllDevices();
@@ -179,7 +179,7 @@ public sealed class AudioModule : IDisposable
                     {
                         _masterValue = Math.Clamp(_masterValue + delta, 0, 1);
                         if (_masterMuted)
-                            _log.Info("adjustMasterVolume: clearing active mute (Fix B1)");
+                            _log.Info("adjustMasterVolume: clearing active mute");
                         _masterMuted = false;
                         SaveMasterVolume();
                         ApplyMasterToAllDevices();

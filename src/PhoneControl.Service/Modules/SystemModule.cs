@@ -8,7 +8,7 @@ using PhoneControl.Service.Server;
 namespace PhoneControl.Service.Modules;
 
 /// <summary>
-/// Statusreporter, Lockscreen, Sleep, Find My PC – v1 Design §5.3 (system.*).
+/// Statusreporter, Lockscreen, Sleep, Find My PC (system.*).
 /// </summary>
 public sealed class SystemModule : IDisposable
 {
