@@ -92,6 +92,8 @@ public class MediaTests
         await Players(phone);
 
         await phone.CallAsync("media.setPosition", new { id = "Radio.exe", positionMs = 300000 });
+        GC.Collect(); // the program's server GC collects early; the readback must outlive it
+        GC.WaitForPendingFinalizers();
         var failed = await phone.EventAsync("media.seekFailed", seconds: 8);
         Assert.Equal(("Radio.exe", 300000.0, 0.0), (failed.Str("id"), failed.Num("requestedMs"), failed.Num("actualMs")));
         Assert.True((await Players(phone))["Radio.exe"].Flag("seekBroken"));

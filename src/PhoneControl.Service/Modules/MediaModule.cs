@@ -146,9 +146,7 @@ public sealed class MediaModule : IDisposable
                             ? Stopwatch.StartNew() : null;
                         _log.Info($"setPosition estimator sync: id={id} pos={ms}ms");
                     }
-                    _ = new System.Threading.Timer(
-                        _ => _com.Run(() => SeekReadback(id, ms)),
-                        null, TimeSpan.FromSeconds(3), System.Threading.Timeout.InfiniteTimeSpan);
+                    Task.Delay(TimeSpan.FromSeconds(3)).ContinueWith(_ => _com.Run(() => SeekReadback(id, ms)));
                     return (object?)new { ok = true };
                 });
             }
