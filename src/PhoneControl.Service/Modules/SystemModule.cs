@@ -210,7 +210,7 @@ public sealed class SystemModule : IDisposable
                     await _stopMedia();
                     break;
                 case "shutdown":
-                    if (!ExitWindowsEx(EWX_SHUTDOWN | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
+                    ForceExitWindows(EWX_SHUTDOWN);
                     break;
                 case "sleep":
                     SetSuspendState(false, false, false);
@@ -307,7 +307,7 @@ public sealed class SystemModule : IDisposable
         if (delay == 0)
         {
             _log.Info($"system.{name} requested (immediate)");
-            if (!ExitWindowsEx(flags | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
+            ForceExitWindows(flags);
             return new { success = true };
         }
 
@@ -386,7 +386,7 @@ public sealed class SystemModule : IDisposable
     {
         try
         {
-            if (!ExitWindowsEx(flags | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
+            ForceExitWindows(flags);
         }
         catch (Exception ex)
         {
@@ -616,6 +616,12 @@ public sealed class SystemModule : IDisposable
     private const uint EWX_SHUTDOWN = 0x00000001;
     private const uint EWX_REBOOT = 0x00000002;
     private const uint EWX_FORCE = 0x00000004;
+
+    /// <summary>Forced shutdown or restart; a refusal throws with the Win32 error.</summary>
+    private static void ForceExitWindows(uint flags)
+    {
+        if (!ExitWindowsEx(flags | EWX_FORCE, 0)) throw new System.ComponentModel.Win32Exception();
+    }
 
     /// <summary>
     /// Find My PC: plays 3 beeps.
