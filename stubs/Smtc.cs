@@ -89,7 +89,7 @@ namespace Windows.Media.Control
         private long _baseMs;
         private DateTime _sinceUtc;
 
-        internal string Key => _state.Key ?? _state.App;
+        internal string Key => _state.Key;
 
         /// <summary>Takes the file's values for this session, as read again.</summary>
         internal void Load(MediaSessionState state)
@@ -185,7 +185,8 @@ namespace PhoneControl.Service.Stubs
     internal sealed class MediaSessionState
     {
         public string App { get; set; } = "";
-        public string? Key { get; set; }
+        private string? _key;
+        public string Key { get => _key ?? App; set => _key = value; }
         public string Status { get; set; } = "stopped";
         public long PositionMs { get; set; }
         public bool CanSeek { get; set; } = true;
@@ -223,7 +224,7 @@ namespace PhoneControl.Service.Stubs
                 var old = _sessions.GroupBy(s => s.Key).ToDictionary(g => g.Key, g => new Queue<GlobalSystemMediaTransportControlsSession>(g));
                 _sessions = file.MediaSessions.Select(state =>
                 {
-                    var session = old.TryGetValue(state.Key ?? state.App, out var q) && q.Count > 0 ? q.Dequeue() : new();
+                    var session = old.TryGetValue(state.Key, out var q) && q.Count > 0 ? q.Dequeue() : new();
                     session.Load(state);
                     return session;
                 }).ToList();
